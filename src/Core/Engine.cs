@@ -409,4 +409,4 @@ public sealed class Engine(IProgress<Report> progress)
     }
 }
 
-public sealed class NoAccessException(string dir) : Exception { public string Directory { get; } = dir; }
+public sealed class NoAccessException(string dir) : Exception(Strings.Get("Err.NoAccess", dir)) { public string Directory { get; } = dir; }

@@ -561,7 +561,7 @@ public sealed class MainWindow : Avalonia.Controls.Window
         {
             try
             {
-                await Engine.UninstallAsync(location, removeData, progress);
+                await new Engine(progress).UninstallAsync(location, removeData, CancellationToken.None);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     _locked = false;
