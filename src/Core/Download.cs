@@ -17,10 +17,12 @@ namespace Dorridex.Installer.Core;
 /// <summary>Тонкая обёртка над репозиторием релизов. Один общий HttpClient с таймаутами.</summary>
 public static class Sources
 {
-    private const string Raw = "https://updates.example/client/-/raw/main/";
+    // GALLAVAN_UPDATES_URL points the setup at another copy of the release repository.
+    private static string Raw => Environment.GetEnvironmentVariable("GALLAVAN_UPDATES_URL") is { Length: > 0 } url
+        ? url : "https://updates.example/client/-/raw/main/";
 
-    public const string LegacyManifestUrl = Raw + "Updates/Launcher/manifest.json?ref_type=heads";
-    public const string LegacyPackageUrl = Raw + "Download/Launcher/Dorridex.zip?ref_type=heads";
+    public static string LegacyManifestUrl => Raw + "Updates/Launcher/manifest.json?ref_type=heads";
+    public static string LegacyPackageUrl => Raw + "Download/Launcher/Dorridex.zip?ref_type=heads";
 
     public static string ManifestUrl(string rid) =>
         $"{Raw}Updates/Launcher/{rid}/manifest.json?ref_type=heads";

@@ -3,7 +3,6 @@ using Xunit;
 
 namespace Dorridex.Installer.Tests;
 
-[System.Runtime.Versioning.SupportedOSPlatform("linux")]
 public class IntegrationTests
 {
     [Fact]

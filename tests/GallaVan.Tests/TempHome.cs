@@ -3,6 +3,8 @@ using Xunit;
 // Several tests point HOME and the XDG folders elsewhere; process-wide variables rule out running
 // them side by side.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The tests run the Linux branches: file modes, .desktop entries, /proc.
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
 namespace Dorridex.Installer.Tests;
 
