@@ -124,9 +124,10 @@ public sealed class Manifest
                 // entries parses to an empty list.
                 if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(sha1)) continue;
                 path = path.Replace('\\', '/');
-                // Absolute paths and any ".." segment are rejected for the whole manifest, not
-                // skipped, so no entry can point outside the install folder.
-                if (path.StartsWith('/') || path.Split('/').Any(x => x == ".."))
+                // Absolute paths, paths that begin with a drive such as "C:" and any ".." segment
+                // are rejected for the whole manifest, not skipped, so no entry can point outside
+                // the install folder.
+                if (path.StartsWith('/') || (path.Length > 1 && path[1] == ':') || path.Split('/').Any(x => x == ".."))
                     throw new FormatException($"unsafe path '{path}'");
                 files.Add((path, sha1));
             }

@@ -139,8 +139,12 @@ public static class Host
         catch { return false; }
     }
 
+    // Backslashes are doubled where they precede a quote or the closing quote, so they stay
+    // literal and do not escape it.
     public static string Quote(string a) =>
-        a.Length > 0 && !a.Any(c => char.IsWhiteSpace(c) || c == '"') ? a : "\"" + a.Replace("\"", "\\\"") + "\"";
+        a.Length > 0 && !a.Any(c => char.IsWhiteSpace(c) || c == '"') ? a
+            : "\"" + System.Text.RegularExpressions.Regex.Replace(a, @"(\\*)(""|\z)",
+                m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
 
     /// <summary>Opens the launcher of an installation as the player would open it from among other programs.</summary>
     public static void StartLauncher(string location)
@@ -180,10 +184,10 @@ public static class Host
             foreach (string stdout in args) psi.ArgumentList.Add(stdout);
             using var p = Process.Start(psi);
             if (p is null) return -1;
-            // Both streams are drained before waiting so a full pipe cannot block the child;
-            // stdout is read to the end first.
-            p.StandardOutput.ReadToEnd();
-            p.StandardError.ReadToEnd();
+            // Both streams are drained at the same time, in the background, so a full pipe cannot
+            // block the child and the wait below keeps its limit.
+            _ = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             p.WaitForExit(60000);
             // After 60 seconds a process still running reports -1.
             return p.HasExited ? p.ExitCode : -1;

@@ -22,6 +22,7 @@ public class ManifestTests
     [Theory]
     [InlineData("..\\\\outside.txt")]
     [InlineData("/etc/passwd")]
+    [InlineData("C:/Windows/win.ini")]
     public void AnUnsafePathRefusesTheWholeManifest(string path)
     {
         string json = $$"""{ "version": "1", "files": [ { "path": "ok.txt", "sha1": "AA" }, { "path": "{{path}}", "sha1": "BB" } ] }""";
