@@ -107,7 +107,10 @@ public sealed class MainWindow : Avalonia.Controls.Window
     {
         // Only a "--dir" given on the command line is normalised here; the other candidates are
         // used as they come.
-        string location = _opt.Dir != null ? Host.NormalizeLocation(_opt.Dir) : null;
+        string location;
+        // A "--dir" that cannot be normalised is shown as an error; Retry leads to the welcome page.
+        try { location = _opt.Dir != null ? Host.NormalizeLocation(_opt.Dir) : null; }
+        catch (Exception ex) { ShowError(ex.Message, ShowWelcome); return; }
         switch (_opt.Mode)
         {
             case Mode.Update:
@@ -322,8 +325,9 @@ public sealed class MainWindow : Avalonia.Controls.Window
                 hasUpdate ? "SystemAccentColor" : "SuccessBrush", ToBrush));
 
             // When an update exists, the footer is rebuilt with Update as the default button and
-            // Open demoted to a plain button.
-            if (hasUpdate)
+            // Open demoted to a plain button, but only while this page is still shown: after
+            // Repair or Uninstall the footer belongs to the page that took over.
+            if (hasUpdate && card.Parent == _page.Content)
             {
                 var update = Accent(Strings.Get("Maint.Update"));
                 update.Click += (_, _) => RunInstall(existing, null, update: true, launchAfter: false);
@@ -388,7 +392,7 @@ public sealed class MainWindow : Avalonia.Controls.Window
             catch (NoAccessException ex)
             {
                 await Dispatcher.UIThread.InvokeAsync(() => OnNoAccess(ex, location,
-                    integration, update));
+                    integration, update, force, launchAfter));
             }
             catch (Exception ex)
             {
@@ -455,7 +459,7 @@ public sealed class MainWindow : Avalonia.Controls.Window
     /// rights; elsewhere, show the error and let it be retried.
     /// </summary>
     private void OnNoAccess(NoAccessException ex, string location, Integration.Options integration,
-                            bool update)
+                            bool update, bool force, bool launchAfter)
     {
         _locked = false;
 
@@ -488,13 +492,13 @@ public sealed class MainWindow : Avalonia.Controls.Window
                 return;
             }
 
-            ShowError(ex.Message, () => RunInstall(location, integration, update),
+            ShowError(ex.Message, () => RunInstall(location, integration, update, force, launchAfter),
                 extra: Plain(Strings.Get("RunAsAdmin"),
                              () => { if (Host.RelaunchElevated(args)) Close(); }));
             return;
         }
 
-        ShowError(ex.Message, () => RunInstall(location, integration, update));
+        ShowError(ex.Message, () => RunInstall(location, integration, update, force, launchAfter));
     }
 
     // ---- uninstall ----

@@ -35,6 +35,30 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public async Task ARepairStartedBeforeTheVersionLookupAnswersKeepsItsFooter()
+    {
+        using var s = new StandIn();
+        s.Publish("1.0.0");
+        await s.InstallAsync(new Integration.Options(false, false));
+        s.Publish("1.1.0");
+        // The repair waits for this process to exit, so it is still on its page when the lookup answers.
+        using var running = System.Diagnostics.Process.Start("sleep", "30");
+
+        var window = new MainWindow(Options.Parse(["--maintain", "--dir", s.Location, "--wait", running.Id.ToString()]));
+        window.Show();
+        var latest = window.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == Strings.Get("Maint.Latest", "…"));
+        ButtonOf(window, "Maint.Repair")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => latest.Text == Strings.Get("Maint.Latest", "1.1.0")
+                          && Texts(window).Contains(Strings.Get("Step.WaitingLauncher")));
+
+        Assert.Null(ButtonOf(window, "Maint.Update"));
+        Assert.NotNull(ButtonOf(window, "Cancel"));
+        running.Kill();
+        await Until(() => ButtonOf(window, "Finish") != null);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task InstallIntoAFolderOfOtherFilesIsRefused()
     {
         using var s = new StandIn();
