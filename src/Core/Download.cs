@@ -4,13 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Dorridex.Installer;
-using System.Buffers;
 
 namespace Dorridex.Installer.Core;
 

@@ -1,12 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Dorridex.Installer.Core;
-using Integration = Dorridex.Installer.Core.Integration;
 
 namespace Dorridex.Installer.UI;
 
