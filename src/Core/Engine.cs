@@ -347,8 +347,6 @@ public sealed class Engine(IProgress<Report> progress)
     /// </summary>
     public async Task UninstallAsync(string location, bool removeData, CancellationToken ct)
     {
-        // The result is discarded; the call only evaluates the path.
-        Host.FilesDir(location);
         await WaitForLauncherAsync(location, null, ct);
         if (!Host.CanWrite(location)) throw new NoAccessException(location);
 

@@ -400,7 +400,7 @@ public sealed class MainWindow : Avalonia.Controls.Window
                 // closed.
                 string message = ex is OperationCanceledException && ct.IsCancellationRequested
                     ? Strings.Get("Err.Canceled")
-                    : ex is InstallerException ? ex.Message : ex.Message;
+                    : ex.Message;
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     _locked = false;
@@ -540,7 +540,7 @@ public sealed class MainWindow : Avalonia.Controls.Window
         go.Click += (_, _) => RunUninstall(location, removeData.IsChecked == true);
         // Cancel closes the window when it was opened only to uninstall; otherwise it returns to
         // the maintenance page.
-        Action close = _opt.Mode == Mode.Uninstall ? Close : (Action)(() => ShowMaintenance(location));
+        Action close = _opt.Mode == Mode.Uninstall ? Close : () => ShowMaintenance(location);
         SetFooter(new Avalonia.Controls.Control[0], new Avalonia.Controls.Control[] { Plain(Strings.Get("Cancel"), close), go });
     }
 
