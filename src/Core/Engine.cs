@@ -122,7 +122,7 @@ public sealed class Engine(IProgress<Report> progress)
             Report(1, needed.Count == 0 ? "Step.UpToDate" : "Step.Finishing");
             return remote.Version;
         }
-        catch (HttpRequestException io) { throw new InstallerException(Strings.Get("Err.Network", io.Message)); }
+        catch (HttpRequestException ex) { throw new InstallerException(Strings.Get("Err.Network", ex.Message)); }
         finally
         {
             // Cleanup failure is ignored so it never hides the result or the exception of the

@@ -181,7 +181,7 @@ public static class Host
                 UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardOutput = true, RedirectStandardError = true,
             };
-            foreach (string stdout in args) psi.ArgumentList.Add(stdout);
+            foreach (string arg in args) psi.ArgumentList.Add(arg);
             using var p = Process.Start(psi);
             if (p is null) return -1;
             // Both streams are drained at the same time, in the background, so a full pipe cannot
